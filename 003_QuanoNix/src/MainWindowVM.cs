@@ -396,11 +396,11 @@ namespace QuanoNix
 
                 if (_disconnectFlag)
                 {
-                    ConnectState = (int)ConnectStates.NotConnected;
+                    ConnectState = (int)ConnectStates.Disconnected;
                 }
                 else
                 {
-                    ConnectState = (int)ConnectStates.Error;
+                    ConnectState = (int)ConnectStates.ConnectError;
                 }
                 _disconnectFlag = false;
                 _updateTimer.Change(-1, -1);
@@ -426,7 +426,7 @@ namespace QuanoNix
             _data.InitConnect();
             _firstRead = true;
             IsUpdateTimerActive = true;
-            ConnectState = (int)ConnectStates.Connecting;
+            ConnectState = (int)ConnectStates.Connected;
             TriggerUpdateThread();
             _updateTimer.Change(UpdateTimerIntervalMs, UpdateTimerIntervalMs);
         }
@@ -576,7 +576,7 @@ namespace QuanoNix
                     // The flag is set before CloseConnection because the ConnectionStateChanged
                     // handler reads it to pick NotConnected over Error.
                     _disconnectFlag = true;
-                    ConnectState = (int)ConnectStates.NotConnected;
+                    ConnectState = (int)ConnectStates.Disconnected;
                     _deviceComHandler.CloseConnection();
                 }
                 catch(Exception ex)
@@ -600,7 +600,7 @@ namespace QuanoNix
                     // The flag is set before closing for the same reason as in
                     // HandleExecuteCloseConnection.
                     _disconnectFlag = true;
-                    ConnectState = (int)ConnectStates.NotConnected;
+                    ConnectState = (int)ConnectStates.Disconnected;
                     _deviceComHandler.CloseConnection();
                 }
                 catch (Exception ex)
@@ -789,7 +789,7 @@ namespace QuanoNix
             _user.Logout();
             if (_tabPageIndex == TabPages.Admin || _tabPageIndex == TabPages.DRALEVOAdmin || _tabPageIndex == TabPages.DRALEVOAdminCCMS)
             {
-                TabPageIndex = (int)TabPages.UserPage;
+                TabPageIndex = (int)TabPages.User;
             }
             UpdateCommandStates();
             OnPropertyChanged("LoginButtonToolTip");
@@ -797,12 +797,12 @@ namespace QuanoNix
 
         private void HandleSettingsPage(object parameter)
         {
-            TabPageIndex = (int)TabPages.SettingsPage;
+            TabPageIndex = (int)TabPages.Settings;
         }
 
         private void HandleUserPage(object parameter)
         {
-            TabPageIndex = (int)TabPages.UserPage;
+            TabPageIndex = (int)TabPages.User;
         }
 
         /// <summary>
@@ -815,7 +815,7 @@ namespace QuanoNix
 
         private void HandleSingleLinkPage(object parameter)
         {
-            TabPageIndex = (int)TabPages.SingleLinkTest;
+            TabPageIndex = (int)TabPages.SingleLink;
             UpdateSingleLinkChart();
         }
 
@@ -851,12 +851,12 @@ namespace QuanoNix
 
         private void HandleInfoDevice(object parameter)
         {
-            TabPageIndex = (int)TabPages.DeviceInfo;
+            TabPageIndex = (int)TabPages.Firmware;
         }
 
         private void HandleInfoSoftware(object parameter)
         {
-            TabPageIndex = (int)TabPages.SoftwareInfo;
+            TabPageIndex = (int)TabPages.Software;
         }
 
         private void HandleAbout(object parameter)
@@ -956,7 +956,7 @@ namespace QuanoNix
                 else
                 {
                     // Ermittle ob Firmware CCM oder CCMS ist, wenn im HEXFile nicht angegeben
-                    if (firmwareUpdate.UpdateInfo.HardwareID == HardwareID.Unknown)
+                    if (firmwareUpdate.UpdateInfo.HardwareID == HardwareID.Undefined)
                     {
                         // A file without a hardware id is treated as HardwareID.CCM for all checks
                         // below.
@@ -976,7 +976,7 @@ namespace QuanoNix
                         msgDlg.ShowDialog();
                     }
                     // Check hardware id
-                    else if (!sysAdminMode && _data.Hardware != HardwareID.Unknown && firmwareUpdate.UpdateInfo.HardwareID != _data.Hardware)
+                    else if (!sysAdminMode && _data.Hardware != HardwareID.Undefined && firmwareUpdate.UpdateInfo.HardwareID != _data.Hardware)
                     {
                         MessageDialog msgDlg = new MessageDialog(_mainWindow, _locText["Error"], _locText["FirmwareFileHardwareID"], MessageButtons.Ok, _locText);
                         msgDlg.ShowDialog();
@@ -1345,7 +1345,7 @@ namespace QuanoNix
                 // When the device cannot report its hardware, the user picks it. Yes means
                 // HardwareID.CCMS, while No or closing the dialog means HardwareID.CCM. The choice
                 // is stored in _data and is used by later checks as well.
-                if(_data.Hardware == HardwareID.Unknown)
+                if(_data.Hardware == HardwareID.Undefined)
                 {
                     MessageDialog msgDlg = new MessageDialog(_mainWindow, _locText["Hint"], _locText["HardwareCcmOrCcms"], MessageButtons.Yes|MessageButtons.No, _locText);
                     bool? retMsg = msgDlg.ShowDialog();
@@ -1377,7 +1377,7 @@ namespace QuanoNix
             {
                 // Same hardware question as for a firmware image. Yes selects HardwareID.CCMS, and
                 // anything else selects HardwareID.CCM.
-                if (_data.Hardware == HardwareID.Unknown)
+                if (_data.Hardware == HardwareID.Undefined)
                 {
                     MessageDialog msgDlg = new MessageDialog(_mainWindow, _locText["Hint"], _locText["HardwareCcmOrCcms"], MessageButtons.Yes | MessageButtons.No, _locText);
                     bool? retMsg = msgDlg.ShowDialog();

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using CommonWPF.Commands.Data;
 
 namespace QuanoNix
 {
