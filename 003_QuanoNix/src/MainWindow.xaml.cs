@@ -36,6 +36,19 @@ namespace QuanoNix
             }
         }
 
+        /// <summary>
+        /// The extension diagrams place their marks by the width they actually get.
+        /// </summary>
+        private void WearDiagram_OnSizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            ((MainWindowVM)DataContext).WearDiagramWidth = e.NewSize.Width;
+        }
+
+        private void WearDiagramAdmin_OnSizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            ((MainWindowVM)DataContext).WearDiagramWidthAdmin = e.NewSize.Width;
+        }
+
         private void TabControl_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Queued at Input priority so focus is set after the tab switch completes. Set

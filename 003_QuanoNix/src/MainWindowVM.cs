@@ -104,6 +104,8 @@ namespace QuanoNix
         public ICommand ModuleStateCommand { get { return _moduleStateCommand; } }
         private readonly CommandHelper _updateFirmwareCommand;
         public ICommand UpdateFirmwareCommand { get { return _updateFirmwareCommand; } }
+        private readonly CommandHelper _sysadminUpdateFirmwareCommand;
+        public ICommand SysadminUpdateFirmwareCommand { get { return _sysadminUpdateFirmwareCommand; } }
         private readonly CommandHelper _updateParameterDataCommand;
         public ICommand UpdateParameterDataCommand { get { return _updateParameterDataCommand; } }
         private readonly CommandHelper _testCommand;
@@ -306,6 +308,7 @@ namespace QuanoNix
             _usbCommand = new CommandHelper(HandleCanExecuteIfConnected, HandleUsbCommand);
             _moduleStateCommand = new CommandHelper(HandleCanExecuteIfConnected, HandleModuleState);
             _updateFirmwareCommand = new CommandHelper(HandleUpdateFirmware);
+            _sysadminUpdateFirmwareCommand = new CommandHelper(HandleSysadminUpdateFirmware);
             _updateParameterDataCommand = new CommandHelper(HandleUpdateParameterData);
             _testCommand = new CommandHelper(HandleTest);
             _singleLinkMoveBackCommand = new CommandHelper(HandleCanSingleLinkMoveBack, HandleSingleLinkMoveBack);

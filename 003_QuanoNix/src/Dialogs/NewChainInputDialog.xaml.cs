@@ -54,6 +54,8 @@ namespace QuanoNix.Dialogs
             DataContext = this;
             _locText = locText;
 
+            TargetRuntime = targetRuntime;
+            ServiceRuntimeWear = serviceRuntimeWear;
             _scaleLimit = scaleLimit;
             _LogTimeElongation = logTimeElongation;
             CcmName = ccmName;
