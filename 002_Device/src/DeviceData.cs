@@ -1919,7 +1919,7 @@ namespace Device
                         logHeader.ConvertFromByteArray(devComHandler.ReadParameterArray((int)headerIndex, logHeader.ArraySize()));
 
                         int sizeBytes = logHeader.SizeBytes * 2;
-                        int blockCount = logHeader.SizeBytes / logHeader.BlockSize;
+                        int blockCount = sizeBytes / logHeader.BlockSize;
 
                         if (sizeBytes % logHeader.BlockSize != 0) blockCount = blockCount + 1;
 
