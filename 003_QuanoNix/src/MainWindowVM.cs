@@ -2813,6 +2813,7 @@ namespace QuanoNix
             SingleLinkPlotModel = plotModel1;
 
             UpdateSingleLinkData();
+            UpdateColumnColors(true);
             SingleLinkPlotModel.InvalidatePlot(true);
         }
 
