@@ -5,7 +5,7 @@ using Xunit;
 
 public class DeviceDataTests
 {
-    private static DeviceData ParamsRead(FakeUnit unit, DeviceCommunicationHandler handler)
+    private static DeviceData ParamsRead(DeviceCommunicationHandler handler)
     {
         var data = new DeviceData(null);
         Assert.True(data.UpdateParamData(handler));
@@ -16,7 +16,7 @@ public class DeviceDataTests
     public void UpdateParamData_ReadsACcmsUnit()
     {
         var unit = FakeUnit.Ccms(5);
-        var data = ParamsRead(unit, unit.Connect());
+        var data = ParamsRead(unit.Connect());
 
         Assert.Equal(HardwareID.CCMS, data.Hardware);
         Assert.Equal("CCM010 01.05.00", data.FirmwareVersion);
@@ -34,7 +34,7 @@ public class DeviceDataTests
     public void UpdateParamData_ReadsACcmUnitWithItsOwnTypeLabelAndNoCcmsValues()
     {
         var unit = FakeUnit.Ccm();
-        var data = ParamsRead(unit, unit.Connect());
+        var data = ParamsRead(unit.Connect());
 
         Assert.Equal(HardwareID.CCM, data.Hardware);
         Assert.Equal("100200300", data.TypeLabel.PN);
@@ -50,7 +50,7 @@ public class DeviceDataTests
     public void UpdateParamData_TakesTheHardwareFromTheFirmwarePrefix(string version, HardwareID hardware)
     {
         var unit = FakeUnit.Ccms(5).Set(ReadParams.Version, new CCMFirmwareVersion() { Version = version });
-        Assert.Equal(hardware, ParamsRead(unit, unit.Connect()).Hardware);
+        Assert.Equal(hardware, ParamsRead(unit.Connect()).Hardware);
     }
 
     [Theory]
@@ -60,7 +60,7 @@ public class DeviceDataTests
     public void UpdateParamData_ReadsNameAndHysteresisFromProtocol4AndHallValuesFrom5(byte protocol, string name, int hystereseAccel, int hallMinMaxCount)
     {
         var unit = FakeUnit.Ccms(protocol);
-        var data = ParamsRead(unit, unit.Connect());
+        var data = ParamsRead(unit.Connect());
 
         Assert.Equal(name, data.CcmName ?? "");
         Assert.Equal(hystereseAccel, data.HystereseAccel);
@@ -88,7 +88,7 @@ public class DeviceDataTests
             .Set(ReadParams.HallMaxVoltage, (short)1720)
             .Set(ReadParams.ScaleLimit, 3f);
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
 
         Assert.True(data.UpdateActualValuesData(handler));
 
@@ -115,7 +115,7 @@ public class DeviceDataTests
             .Set(ReadParams.WearData1, part(part1, 2000))
             .Set(ReadParams.WearData2, part(part2, 4000));
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
 
         data.UpdateActualValuesData(handler);
 
@@ -137,7 +137,7 @@ public class DeviceDataTests
         states[3] = 4;
         var unit = FakeUnit.Ccms(5).Set(ReadParams.Modules, states.SelectMany(BitConverter.GetBytes).ToArray());
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
 
         for (int step = 0; step < 4; step++)
             Assert.True(data.UpdateActualValuesData(handler));
@@ -156,7 +156,7 @@ public class DeviceDataTests
     {
         var unit = FakeUnit.Ccms(5);
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
         data.DataAvail = true;
 
         unit.Fail = true;
@@ -170,7 +170,7 @@ public class DeviceDataTests
     {
         var ccms = FakeUnit.Ccms(4);
         var ccmsHandler = ccms.Connect();
-        var ccmsData = ParamsRead(ccms, ccmsHandler);
+        var ccmsData = ParamsRead(ccmsHandler);
         ccmsData.NumberOfChainElements = 77;
         Assert.True(ccmsData.WriteParamData(ccmsHandler));
 
@@ -182,7 +182,7 @@ public class DeviceDataTests
 
         var ccm = FakeUnit.Ccm();
         var ccmHandler = ccm.Connect();
-        Assert.True(ParamsRead(ccm, ccmHandler).WriteParamData(ccmHandler));
+        Assert.True(ParamsRead(ccmHandler).WriteParamData(ccmHandler));
         Assert.Contains((int)WriteParams.PartitionMm, ccm.Written);
         Assert.DoesNotContain((int)WriteParams.LinTableIndex, ccm.Written);
     }
@@ -194,7 +194,7 @@ public class DeviceDataTests
     {
         var unit = ccms ? FakeUnit.Ccms(5) : FakeUnit.Ccm();
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
         data.TypeLabelInput.SN = "SN-NEW";
         data.TypeLabelInput.PN = "555";
 
@@ -211,7 +211,7 @@ public class DeviceDataTests
     {
         var unit = FakeUnit.Ccms(5);
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
 
         Assert.True(data.Calibrate(handler));
         Assert.Equal(3, unit.Int(WriteParams.SetAction));
@@ -227,7 +227,7 @@ public class DeviceDataTests
 
         var ccm = FakeUnit.Ccm();
         var ccmHandler = ccm.Connect();
-        Assert.True(ParamsRead(ccm, ccmHandler).CreateLinearTable(ccmHandler));
+        Assert.True(ParamsRead(ccmHandler).CreateLinearTable(ccmHandler));
         Assert.DoesNotContain((int)WriteParams.LinTableIndex, ccm.Written);
     }
 
@@ -240,7 +240,7 @@ public class DeviceDataTests
     {
         var unit = FakeUnit.Ccms(protocol);
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
 
         Assert.True(data.StartNewChain(handler, 20000, 2.5, 3.5, 12, "Line 2", 60, 6));
 
@@ -283,7 +283,7 @@ public class DeviceDataTests
         for (int block = 0; block < 3; block++)
             unit.Set(2001 + block, values.Skip(block * 128).Take(128).SelectMany(BitConverter.GetBytes).ToArray());
         var handler = unit.Connect();
-        var data = ParamsRead(unit, handler);
+        var data = ParamsRead(handler);
 
         Assert.True(data.ReadSingleLinkData(handler));
 
