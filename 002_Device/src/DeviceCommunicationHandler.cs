@@ -74,8 +74,8 @@ namespace Device
         #region Communication Control
         public void OpenConnection()
         {
-            // Relies on IsConnected, which is set only by the driver's ConnectionStateChanged
-            // event. It may still be stale right after a close.
+            // Relies on IsConnected, which is set here and in CloseConnection as soon as the
+            // driver call returns, and again by the driver's ConnectionStateChanged event.
             if (!IsConnected)
             {
                 uint result = _comDriver.OpenDevice();
@@ -85,7 +85,10 @@ namespace Device
                 if (result == 0xFFFFFFFF)
                     throw new Exception(String.Format("Verbindung zu COM konnte nicht hergestellt werden"));
                 else
+                {
+                    IsConnected = true;
                     MessageLogger.AddMessage(String.Format("Verbindung über USB hergestellt"));
+                }
             }
         }
 
@@ -94,6 +97,7 @@ namespace Device
             if (IsConnected)
             {
                 _comDriver.CloseDevice();
+                IsConnected = false;
 
                 MessageLogger.AddMessage(String.Format("Verbindung wurde getrennt"));
             }

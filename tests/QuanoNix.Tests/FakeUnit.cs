@@ -19,6 +19,8 @@ public class FakeUnit : IComDeviceDriver
     public byte[] RawAnswer;
     public bool Fail;
     public Action Rebooted;
+    /// <summary>Raise the connection event later from another thread, reading the state then, as BeginInvoke does on the host.</summary>
+    public bool LateEvents;
 
     public bool IsConnected { get; private set; }
     public event ConnectionStateChangedEventHandler ConnectionStateChanged;
@@ -56,14 +58,20 @@ public class FakeUnit : IComDeviceDriver
     {
         if (IsConnected) return uint.MaxValue;
         IsConnected = true;
-        ConnectionStateChanged?.Invoke(this, true);
+        Raise();
         return 0;
     }
 
     public void CloseDevice()
     {
         IsConnected = false;
-        ConnectionStateChanged?.Invoke(this, false);
+        Raise();
+    }
+
+    private void Raise()
+    {
+        if (!LateEvents) ConnectionStateChanged?.Invoke(this, IsConnected);
+        else System.Threading.ThreadPool.QueueUserWorkItem(_ => { System.Threading.Thread.Sleep(50); ConnectionStateChanged?.Invoke(this, IsConnected); });
     }
 
     public uint RebootDevice() { Rebooted?.Invoke(); return 0; }

@@ -149,3 +149,20 @@ public class UpdateFlashTests
         Assert.Empty(unit.Written);
     }
 }
+
+public class LateConnectionEventFlashTests
+{
+    [Fact]
+    public void WriteUpdateToFlash_SucceedsWhenTheConnectionEventComesLater()
+    {
+        var unit = FakeUnit.Ccms(5);
+        var handler = unit.Connect();
+        unit.LateEvents = true;
+        var restore = new List<RestoreParam>() { new RestoreParam() { Id = (int)ReadParams.TargetRuntime, DataType = "UInt32" } };
+
+        var run = Flashing.Await(handler, () => handler.WriteUpdateToFlash(new byte[100], new byte[300], restore, false, HardwareID.CCMS));
+
+        Assert.True(run.Result);
+        Assert.Equal(new[] { (int)ReadParams.TargetRuntime }, unit.Written);
+    }
+}
