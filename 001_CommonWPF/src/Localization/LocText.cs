@@ -117,9 +117,11 @@ namespace CommonWPF.Localization
 
         public Binding GetBinding(string key, string assemblyName)
         {
+            // The texts are not kept per assembly, so the key alone selects the text, in the
+            // active language. "[key,assemblyName]" would reach this[languageId, key] instead.
             var binding = new Binding();
             binding.Source = this;
-            binding.Path = new PropertyPath(string.Format("[{0},{1}]", key, assemblyName));
+            binding.Path = new PropertyPath(string.Format("[{0}]", key));
             return binding;
         }
 
