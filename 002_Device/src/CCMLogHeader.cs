@@ -35,8 +35,8 @@ namespace Device
         }
 
         /// <summary>
-        /// Only the 10 data bytes are read; the reserve bytes are left in the stream, so a caller
-        /// sharing the reader must skip them.
+        /// The 10 data bytes are read and the reserve bytes skipped, so a caller sharing the reader
+        /// finds the next structure right after them.
         /// </summary>
         public override bool ConvertFromByteArray(BinaryReader reader)
         {
@@ -44,6 +44,7 @@ namespace Device
             Size = reader.ReadUInt16();
             Next = reader.ReadUInt16();
             NextID = reader.ReadUInt16();
+            reader.ReadBytes(Reserve);
             return true;
         }
 

@@ -36,7 +36,7 @@ namespace Device
         }
 
         /// <summary>
-        /// The 8 reserve bytes are not consumed when reading.
+        /// The 8 reserve bytes are consumed when reading too.
         /// </summary>
         public override bool ConvertFromByteArray(BinaryReader reader)
         {
@@ -45,6 +45,7 @@ namespace Device
             Next = reader.ReadUInt16();
             NextID = reader.ReadUInt16();
             MaxSize = reader.ReadUInt16();
+            reader.ReadBytes(Reserve);
 
             return true;
         }

@@ -34,7 +34,7 @@ namespace Device
         }
 
         /// <summary>
-        /// The 6 reserve bytes are not read, so a shared reader stays 6 bytes short of the full 16.
+        /// The 6 reserve bytes are read past as well, so a shared reader moves on by the full 16.
         /// </summary>
         public override bool ConvertFromByteArray(BinaryReader reader)
         {
@@ -42,6 +42,7 @@ namespace Device
             SizeChains = reader.ReadUInt16();
             SizeBytes = reader.ReadUInt16();
             BlockSize = reader.ReadUInt16();
+            reader.ReadBytes(Reserve);
 
             return true;
         }

@@ -40,7 +40,7 @@ namespace Device
         public override bool ConvertFromByteArray(BinaryReader reader)
         {
             // Zero entries are skipped, so the list index no longer matches the slot once any
-            // value is zero.
+            // value is zero; the position tells the slot.
             WearData.Clear();
             for (int i = 0; i < 10; i++)
             {
@@ -71,15 +71,17 @@ namespace Device
         }
 
         /// <summary>
-        /// Needs at least 10 entries in WearData, or indexing throws.
+        /// Each slot takes the entry at its own position, its value times 10 as it was read (the
+        /// tenths dropped on reading stay lost); a slot without one is written as 0.
         /// </summary>
         public override bool ConvertToByteArray(BinaryWriter writer)
         {
             for (int i = 0; i < 10; i++)
             {
-                if (WearData[i].Item1 > 0)
+                var entry = WearData.Find(item => Math.Abs(item.Item2 - ((i / 10.0) + 0.1 + _wearOffset)) < 0.001);
+                if (entry != null && entry.Item1 > 0)
                 {
-                    writer.Write((double)WearData[i].Item2);
+                    writer.Write(entry.Item1 * 10);
                 }
                 else
                 {

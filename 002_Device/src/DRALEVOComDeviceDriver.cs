@@ -351,11 +351,11 @@ namespace Device
                 }
 
                 // The text is decoded for any native result, including error codes, and only
-                // skipped when no call took place. All 256 bytes are converted, so the string has
-                // 256 characters.
+                // skipped when no call took place. All 256 bytes are converted and the NULs after
+                // the text are cut off.
                 if (result != uint.MaxValue)
                 {
-                    paramValue = Encoding.Unicode.GetString(Encoding.Convert(Encoding.ASCII, Encoding.Unicode, unicodeValue));
+                    paramValue = Encoding.Unicode.GetString(Encoding.Convert(Encoding.ASCII, Encoding.Unicode, unicodeValue)).TrimEnd('\0');
                 }
             }
 
@@ -749,8 +749,9 @@ namespace Device
                 {
                     Logger.Verbose($"Try to open Device -> {_comHandle}");
                     // On failure the handle stays uint.MaxValue, so the next call tries to open it
-                    // again.
-                    LockedAccess(() => { _comHandle = DRALEVOComExtenderWrapper.CCM_OpenDevice(_deviceIdentifier); });
+                    // again. It is checked again under the lock, so two threads that both saw no
+                    // handle open only one.
+                    LockedAccess(() => { if (_comHandle == uint.MaxValue) _comHandle = DRALEVOComExtenderWrapper.CCM_OpenDevice(_deviceIdentifier); });
                     if (_comHandle == uint.MaxValue)
                     {
                         Logger.Error($"Error opening device (DeviceID {_deviceIdentifier}) -> {DRALEVOComExtenderWrapper.CCM_GetLastError()}");

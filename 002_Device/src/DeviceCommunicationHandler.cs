@@ -443,7 +443,7 @@ namespace Device
                                 }
                                 else if (hardware == HardwareID.CCMS)
                                 {
-                                    _comDriver.EraseFlashSector(5u);
+                                    if (_comDriver.EraseFlashSector(5u) != 0) throw new Exception(String.Format("Löschen von Sektor {0} fehlgeschlagen", 5u));
                                     Reboot();
                                     WriteFileToFlash(fileName, _dataStore.ApplicationStartAddress_CCMS, hardware);
                                 }
@@ -522,8 +522,8 @@ namespace Device
                                 }
                                 else if (hardware == HardwareID.CCMS)
                                 {
-                                    _comDriver.EraseFlashSector(11u);
-                                    _comDriver.EraseFlashSector(10u);
+                                    if (_comDriver.EraseFlashSector(11u) != 0) throw new Exception(String.Format("Löschen von Sektor {0} fehlgeschlagen", 11u));
+                                    if (_comDriver.EraseFlashSector(10u) != 0) throw new Exception(String.Format("Löschen von Sektor {0} fehlgeschlagen", 10u));
 
                                     Reboot();
                                     WriteFileToFlash(fileName, _dataStore.ParameterStartAddress_CCMS, hardware);
@@ -579,16 +579,15 @@ namespace Device
 
                     try
                     {
-                        // Parameter data counts twice because it is written to both the primary
-                        // and the backup address. The combined size is then checked against the
-                        // application limit only.
-                        var totalSize = parameterdata.Length * 2 + applicationData.Length;
-                        if (totalSize < _dataStore.ApplicationMaxSize)
+                        // Each part is checked against its own area, as the single-file flash
+                        // methods do.
+                        if (parameterdata.Length < _dataStore.ParameterMaxSize && applicationData.Length < _dataStore.ApplicationMaxSize)
                         {
-                            // Two progress steps per 128-byte block of the combined size. Example:
-                            // 200 bytes of parameters plus 1000 bytes of application is 1400
-                            // bytes, which is 11 blocks, so the maximum is 22.
-                            long calcTransferSize = 2 * ((totalSize / MaxFlashBlockSize) + ((totalSize % MaxFlashBlockSize == 0) ? 0 : 1));
+                            // Two progress steps per 128-byte block, and the parameter blocks count
+                            // twice because they are written to both the primary and the backup
+                            // address. Example: 200 bytes of parameters (2 blocks) plus 1000 bytes
+                            // of application (8 blocks) give 2 * (2 * 2 + 8) = 24.
+                            long calcTransferSize = 2 * (2 * ((parameterdata.Length / MaxFlashBlockSize) + ((parameterdata.Length % MaxFlashBlockSize == 0) ? 0 : 1)) + (applicationData.Length / MaxFlashBlockSize) + ((applicationData.Length % MaxFlashBlockSize == 0) ? 0 : 1));
                             _progressValue = 0;
                             if (MaxTransferProgressValueChanged != null)
                             {
@@ -652,13 +651,16 @@ namespace Device
                                         {
                                             // On CCMS, WriteFileToFlash does not erase per block,
                                             // so each target region's sector is erased here just
-                                            // before it is written. The returned error codes are
-                                            // overwritten without being checked.
+                                            // before it is written. A failed erase stops the
+                                            // update before anything is written to that sector.
                                             error = _comDriver.EraseFlashSector(11u);
+                                            if (error != 0) throw new Exception(String.Format("Löschen von Sektor {0} fehlgeschlagen", 11u));
                                             WriteFileToFlash(parameterdata, _dataStore.ParameterStartAddress_CCMS, hardware);
                                             error = _comDriver.EraseFlashSector(10u);
+                                            if (error != 0) throw new Exception(String.Format("Löschen von Sektor {0} fehlgeschlagen", 10u));
                                             WriteFileToFlash(parameterdata, _dataStore.ParameterBackupStartAddress_CCMS, hardware);
                                             error = _comDriver.EraseFlashSector(5u);
+                                            if (error != 0) throw new Exception(String.Format("Löschen von Sektor {0} fehlgeschlagen", 5u));
                                             WriteFileToFlash(applicationData, _dataStore.ApplicationStartAddress_CCMS, hardware);
                                         }
 

@@ -1469,9 +1469,9 @@ namespace Device
         public float RoundFloat(float value)//Hier ist die rundung der Werte aus der CCM zusammengefasst
         {
             float roundValue;
-            // Adds half of the last kept digit, then truncates to four decimals: 2.71828 becomes
-            // 2.71833, then 27183, then 2.7183.
-            value = value + 0.00005f;
+            // Adds half of the last kept digit away from zero, then truncates to four decimals:
+            // 2.71828 becomes 2.71833, then 27183, then 2.7183; -2.71828 becomes -2.7183.
+            value = value + (value < 0 ? -0.00005f : 0.00005f);
             int intValue = (int)(value * 10000.0f);
 
             roundValue = ((float)intValue / 10000.0f);
@@ -1503,8 +1503,8 @@ namespace Device
 
 
                         // The ring is read backwards, starting two slots behind NextID. With
-                        // NextID 0 it starts at MaxSize.
-                        if (logHeaderElonnc.NextID > 0)
+                        // NextID 0 or 1 it starts at MaxSize, the slot before 0.
+                        if (logHeaderElonnc.NextID > 1)
                         {
                             index = logHeaderElonnc.NextID - 2;
                         }

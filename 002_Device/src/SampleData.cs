@@ -132,9 +132,10 @@ namespace Device
 
         public override bool ConvertToByteArray(out byte[] data)
         {
-            // The 256-byte buffer only holds the header plus 15 items (2 + 15 × 16 = 242). One
-            // more overflows it, and the bytes after the last item stay zero.
-            data = new byte[BufferSize];
+            // At least 256 bytes, because the same buffer receives the unit's reply; the header
+            // plus 15 items (2 + 15 × 16 = 242) fit in it, more items make it as large as they
+            // need. The bytes after the last item stay zero.
+            data = new byte[Math.Max(BufferSize, ArraySize())];
 
             var ms = new MemoryStream(data);
             var writer = new BinaryWriter(ms);

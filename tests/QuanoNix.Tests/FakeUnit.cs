@@ -18,6 +18,7 @@ public class FakeUnit : IComDeviceDriver
     public readonly List<string> Flash = new List<string>();
     public byte[] RawAnswer;
     public bool Fail;
+    public uint? FailSector;
     public Action Rebooted;
     /// <summary>Raise the connection event later from another thread, reading the state then, as BeginInvoke does on the host.</summary>
     public bool LateEvents;
@@ -115,7 +116,7 @@ public class FakeUnit : IComDeviceDriver
     public uint WriteParameterArray(int i, byte[] v) { return Write(i, v); }
 
     public uint TriggerFunction(int functionId) { return 0; }
-    public uint EraseFlashSector(uint sector) { lock (Flash) Flash.Add("erase " + sector); return 0; }
+    public uint EraseFlashSector(uint sector) { lock (Flash) Flash.Add("erase " + sector); return sector == FailSector ? 1u : 0; }
     public uint WriteFlashSector(uint sector, uint offset, uint size, byte[] data) { lock (Flash) Flash.Add($"write {sector} {offset} {size}"); return 0; }
 
     public uint ReadWriteRawData(uint protocolId, ref int frameCount, ref byte[] buffer, ref int dataSize)

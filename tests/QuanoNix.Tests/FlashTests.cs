@@ -76,6 +76,7 @@ public class ApplicationFlashTests
         Assert.False(Flashing.Await(handler, () => handler.WriteApplicationToFlash(Flashing.File(0xA0000), HardwareID.CCM)).Result);
         Assert.False(Flashing.Await(handler, () => handler.WriteParamFileToFlash(Flashing.File(0x2000), HardwareID.CCMS)).Result);
         Assert.False(Flashing.Await(handler, () => handler.WriteApplicationToFlash("missing.bin", HardwareID.CCM)).Result);
+        Assert.False(Flashing.Await(handler, () => handler.WriteUpdateToFlash(new byte[0x2000], new byte[100], new List<RestoreParam>(), true, HardwareID.CCMS)).Result);
         Assert.Empty(unit.Flash);
     }
 }
@@ -132,7 +133,7 @@ public class UpdateFlashTests
         Assert.Equal(new[] { "erase 11", "erase 11", "write 11 0 100", "erase 10", "write 10 0 100", "erase 5", "write 5 0 128", "write 5 128 128", "write 5 256 44" }, unit.Flash);
         Assert.Equal(15000, unit.Int(ReadParams.TargetRuntime));
         Assert.Equal("Line 1", System.Text.Encoding.ASCII.GetString(unit.Params[(int)ReadParams.Name]).TrimEnd('\0'));
-        Assert.Equal(8, run.Max);
+        Assert.Equal(10, run.Max);
         Assert.Equal(0, run.Progress.Last());
     }
 
@@ -164,5 +165,22 @@ public class LateConnectionEventFlashTests
 
         Assert.True(run.Result);
         Assert.Equal(new[] { (int)ReadParams.TargetRuntime }, unit.Written);
+    }
+}
+
+public class EraseFailureFlashTests
+{
+    [Fact]
+    public void CcmsFlashWrites_StopWhenASectorEraseFails()
+    {
+        var unit = FakeUnit.Ccms(5);
+        var handler = unit.Connect();
+        unit.FailSector = 10;
+
+        Assert.False(Flashing.Await(handler, () => handler.WriteUpdateToFlash(new byte[100], new byte[300], new List<RestoreParam>(), true, HardwareID.CCMS)).Result);
+        Assert.False(Flashing.Await(handler, () => handler.WriteParamFileToFlash(Flashing.File(100), HardwareID.CCMS)).Result);
+        unit.FailSector = 5;
+        Assert.False(Flashing.Await(handler, () => handler.WriteApplicationToFlash(Flashing.File(100), HardwareID.CCMS)).Result);
+        Assert.DoesNotContain(unit.Flash, entry => entry.StartsWith("write 10") || entry.StartsWith("write 5"));
     }
 }

@@ -22,6 +22,9 @@ public class LayoutTests
         yield return new object[] { new CCMSingleLinkHeader() { StartHeader = 1, SizeChains = 2, SizeBytes = 3, BlockSize = 256 } };
         yield return new object[] { new CCMSampleDataItem() { Count = 1, ValueTp = 2, ValueTb = 3, ValueTc = 4 } };
         yield return new object[] { sample };
+        var full = new CCMReadSampleDataRequest();
+        for (int i = 0; i < 16; i++) full.SampleDate.Add(new CCMSampleDataItem() { Count = (uint)i });
+        yield return new object[] { full };
     }
 
     [Theory]
@@ -36,6 +39,19 @@ public class LayoutTests
 
         Assert.Equal(bytes, again);
         Assert.True(bytes.Skip(written.ArraySize()).All(b => b == 0));
+    }
+
+    [Fact]
+    public void Headers_LeaveASharedReaderAtTheStructureAfterThem()
+    {
+        foreach (var header in new CommonDataStructure[] { new CCMSingleLinkHeader(), new CCMLogHeader(), new CCMLogHeaderElonc() })
+        {
+            byte[] bytes;
+            header.ConvertToByteArray(out bytes);
+            var reader = new System.IO.BinaryReader(new System.IO.MemoryStream(bytes.Concat(BitConverter.GetBytes(7u)).ToArray()));
+            header.ConvertFromByteArray(reader);
+            Assert.Equal(7u, reader.ReadUInt32());
+        }
     }
 
     [Fact]
@@ -64,6 +80,12 @@ public class LayoutTests
         Assert.Equal(new uint[] { 2, 40 }, part.WearData.Select(point => point.Item1));
         Assert.Equal(1.2, part.WearData[0].Item2, 5);
         Assert.Equal(1.4, part.WearData[1].Item2, 5);
+
+        byte[] bytes;
+        part.ConvertToByteArray(out bytes);
+        values[1] = 20;
+        values[3] = 400;
+        Assert.Equal(values.SelectMany(BitConverter.GetBytes), bytes);
     }
 
     [Fact]
