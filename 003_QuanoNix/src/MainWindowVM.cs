@@ -1086,6 +1086,11 @@ namespace QuanoNix
 
             do 
             {
+                // The poll steps run here until step 1 has read the device log, so the dialog
+                // does not wait on the timer's polling, which may be stopped. A failed read
+                // leaves the request for the polling and shows the list as it is.
+                if (!_data.UpdateActualValuesData(_deviceComHandler))
+                    break;
             } while (_data.ReadMessageDeviceLog);
 
             ErrorListView dlg = new ErrorListView();
@@ -1361,6 +1366,13 @@ namespace QuanoNix
 
                 _deviceComHandler.WriteApplicationToFlash(openFileDialog.FileName, _data.Hardware);
             }
+            else
+            {
+                // No write starts, so WriteToFlashFinished will not clear the flag: it is reset
+                // and the connection toggled here, as for a cancelled user update.
+                IsFirmwareUpdateActive = false;
+                HandleExecuteChangeConnectionCommand(null);
+            }
         }
 
         private void HandleUpdateParameterData(object parameter)
@@ -1391,6 +1403,11 @@ namespace QuanoNix
                     }
                 }
                 _deviceComHandler.WriteParamFileToFlash(openFileDialog.FileName, _data.Hardware);
+            }
+            else
+            {
+                IsFirmwareUpdateActive = false;
+                HandleExecuteChangeConnectionCommand(null);
             }
         }
 
