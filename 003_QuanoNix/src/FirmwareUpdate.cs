@@ -113,6 +113,12 @@ namespace QuanoNix
             {
                 _firmwareValid = false;
             }
+            finally
+            {
+                // The archive owns the file stream, so closing it releases the file too.
+                if (zipFile != null)
+                    zipFile.Close();
+            }
             return _firmwareValid;
         }
 

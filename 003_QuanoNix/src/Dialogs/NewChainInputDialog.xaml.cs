@@ -174,33 +174,36 @@ namespace QuanoNix.Dialogs
                     // ushort.TryParse rejects negatives, fractions, empty text and values above
                     // 65535.
                     LogTimeElongation = u;
+                    this.tb_LogTimeElongation.Background = new SolidColorBrush(Colors.White);
                 }
                 else
                 {
                     ok = false;
-                    this.tb_TextLogTimeElongation.Background = new SolidColorBrush(Colors.Red);
+                    this.tb_LogTimeElongation.Background = new SolidColorBrush(Colors.Red);
                 }
 
                 //u16
                 if (ushort.TryParse(tb_SLEHALLHysterese.Text, out u))
                 {
                     SLEHystereseThreshold = u;
+                    this.tb_SLEHALLHysterese.Background = new SolidColorBrush(Colors.White);
                 }
                 else
                 {
                     ok = false;
-                    this.tb_TextSLEHALLHysterese.Background = new SolidColorBrush(Colors.Red);
+                    this.tb_SLEHALLHysterese.Background = new SolidColorBrush(Colors.Red);
                 }
 
                 //u16
                 if (ushort.TryParse(tb_SLEHALLCount.Text, out u))
                 {
                     SLEHystereseMaxCount = u;
+                    this.tb_SLEHALLCount.Background = new SolidColorBrush(Colors.White);
                 }
                 else
                 {
                     ok = false;
-                    this.tb_TextSLEHALLCount.Background = new SolidColorBrush(Colors.Red);
+                    this.tb_SLEHALLCount.Background = new SolidColorBrush(Colors.Red);
                 }
                 // Each property was written as soon as its own field parsed, so some values can
                 // already be set while the dialog stays open. Setting DialogResult closes it.
