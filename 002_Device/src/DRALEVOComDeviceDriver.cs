@@ -339,10 +339,10 @@ namespace Device
             if (CheckConnectionState())
             {
                 // Fixed buffer of 256 bytes that the native call fills with ASCII text.
-                var unicodeValue = new byte[256];
+                var asciiValue = new byte[256];
 
                 result = LockedAccess(new StdAction<byte[]>(DRALEVOComExtenderWrapper.CCM_ReadParameterString),
-                    paramIndex, unicodeValue);
+                    paramIndex, asciiValue);
 
                 if (result != 0)
                 {
@@ -355,7 +355,7 @@ namespace Device
                 // the text are cut off.
                 if (result != uint.MaxValue)
                 {
-                    paramValue = Encoding.Unicode.GetString(Encoding.Convert(Encoding.ASCII, Encoding.Unicode, unicodeValue)).TrimEnd('\0');
+                    paramValue = Encoding.Unicode.GetString(Encoding.Convert(Encoding.ASCII, Encoding.Unicode, asciiValue)).TrimEnd('\0');
                 }
             }
 
@@ -550,10 +550,10 @@ namespace Device
                     // ASCII encoding turns characters outside ASCII into '?'. The conversion runs
                     // inside the lock, so a null paramValue throws there, and the finally block
                     // still releases the lock.
-                    var unicodeValue = Encoding.Convert(Encoding.Unicode, Encoding.ASCII, Encoding.Unicode.GetBytes(paramValue));
+                    var asciiValue = Encoding.Convert(Encoding.Unicode, Encoding.ASCII, Encoding.Unicode.GetBytes(paramValue));
 
                     return DRALEVOComExtenderWrapper.CCM_WriteParameterString(_comHandle,
-                        paramIndex, unicodeValue);
+                        paramIndex, asciiValue);
                 });
 
                 if (result != 0)

@@ -568,7 +568,7 @@ namespace Device
             }
         }
 
-        public void WriteUpdateToFlash(byte[] parameterdata, byte[] applicationData, List<RestoreParam> restorePams, bool sysAdminMode, HardwareID hardware)
+        public void WriteUpdateToFlash(byte[] parameterdata, byte[] applicationData, List<RestoreParam> restoreParams, bool sysAdminMode, HardwareID hardware)
         {
             if (IsConnected)
             {
@@ -611,7 +611,7 @@ namespace Device
                             {
                                 // Settings are read into a temp file before anything is erased. If
                                 // any read fails, the update stops without touching the flash.
-                                result = SaveParametersToFile(restorePams, out paramsFilename);
+                                result = SaveParametersToFile(restoreParams, out paramsFilename);
                             }
 
                             if (result)
@@ -679,7 +679,7 @@ namespace Device
                                                 // Settings are written back only after the reboot
                                                 // into the new image. Restoring before that reboot
                                                 // would mean writing them to the old image.
-                                                result = RestoreParametersFromFile(restorePams, paramsFilename);
+                                                result = RestoreParametersFromFile(restoreParams, paramsFilename);
                                             }
 
                                             if (result)
@@ -1208,7 +1208,7 @@ namespace Device
                 ReadWriteRawData(51511300u, ref frameCount, ref buffer, ref dataSize);
 
                 requestData.ConvertFromByteArray(buffer);
-                result = requestData.SampleDate;
+                result = requestData.SampleData;
             }
 
             return result;

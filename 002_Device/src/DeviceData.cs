@@ -77,8 +77,8 @@ namespace Device
         uint _offsetSignalBToC = 0;                           //12
         ushort _initMeasureCounter = 0;                        //13
         double _pulseRatio = 0;                               //14
-        double _initPulseRationLeft = 0;                      //34
-        double _initPulseRation = 0;                          //15
+        double _initPulseRatioLeft = 0;                      //34
+        double _initPulseRatio = 0;                          //15
         double _lengthAlternationRate = 0;                    //16
         double _meanPulseRatio = 0;                           //17
         double _systemVoltage5V = 0;                          //21
@@ -279,16 +279,16 @@ namespace Device
             set { _pulseRatio = value; OnPropertyChanged("PulseRatio"); }
         }
 
-        public double InitPulseRationLeft
+        public double InitPulseRatioLeft
         {
-            get { return _initPulseRationLeft; }
-            set { _initPulseRationLeft = value; OnPropertyChanged("InitPulseRationLeft"); }
+            get { return _initPulseRatioLeft; }
+            set { _initPulseRatioLeft = value; OnPropertyChanged("InitPulseRatioLeft"); }
         }
 
-        public double InitPulseRation
+        public double InitPulseRatio
         {
-            get { return _initPulseRation; }
-            set { _initPulseRation = value; OnPropertyChanged("InitPulseRation"); }
+            get { return _initPulseRatio; }
+            set { _initPulseRatio = value; OnPropertyChanged("InitPulseRatio"); }
         }
 
         public double LengthAlternationRate
@@ -804,8 +804,8 @@ namespace Device
                                 OffsetSignalBToC = devComHandler.ReadParameterUInt32((int)ReadParams.OffsetSignalBToC);
 
                                 PulseRatio = devComHandler.ReadParameterFloat((int)ReadParams.PulseRatio);
-                                InitPulseRation = devComHandler.ReadParameterFloat((int)ReadParams.InitPulseRatio);
-                                InitPulseRationLeft = devComHandler.ReadParameterFloat((int)ReadParams.InitPulseRatioLeft);
+                                InitPulseRatio = devComHandler.ReadParameterFloat((int)ReadParams.InitPulseRatio);
+                                InitPulseRatioLeft = devComHandler.ReadParameterFloat((int)ReadParams.InitPulseRatioLeft);
                                 MeanPulseRatio = devComHandler.ReadParameterFloat((int)ReadParams.MeanPulseRatio);
 
                             }
@@ -902,7 +902,7 @@ namespace Device
 
                             if (ProtocolVersion > 2)
                             {
-                                LogTimeElongation = devComHandler.ReadParameterUInt16((int)ReadParams.LogTimEelongation);
+                                LogTimeElongation = devComHandler.ReadParameterUInt16((int)ReadParams.LogTimeElongation);
                             }
                             else
                             {
@@ -1358,7 +1358,7 @@ namespace Device
             }
         }
 
-        public bool HandleProgramLinearTable(DeviceCommunicationHandler devComHandler)
+        public bool ProgramLinearTable(DeviceCommunicationHandler devComHandler)
         {
             lock (_lockObj)
             {
@@ -1496,37 +1496,37 @@ namespace Device
                         int headerIndex = 1000;
                         int logIndex = 1001;
 
-                        CCMLogHeaderElonc logHeaderElonnc = new CCMLogHeaderElonc();
-                        logHeaderElonnc.ConvertFromByteArray(devComHandler.ReadParameterArray((int)headerIndex, logHeaderElonnc.ArraySize()));
+                        CCMLogHeaderElongation logHeaderElongation = new CCMLogHeaderElongation();
+                        logHeaderElongation.ConvertFromByteArray(devComHandler.ReadParameterArray((int)headerIndex, logHeaderElongation.ArraySize()));
 
                         int index;
 
 
                         // The ring is read backwards, starting two slots behind NextID. With
                         // NextID 0 or 1 it starts at MaxSize, the slot before 0.
-                        if (logHeaderElonnc.NextID > 1)
+                        if (logHeaderElongation.NextID > 1)
                         {
-                            index = logHeaderElonnc.NextID - 2;
+                            index = logHeaderElongation.NextID - 2;
                         }
                         else
                         {
-                            index = logHeaderElonnc.MaxSize;
+                            index = logHeaderElongation.MaxSize;
                         }
 
                         // The timebase is read from the device rather than taken from
                         // LogTimeElongation, so the export follows the stored value even if the
                         // property was edited.
-                        ushort timebase = devComHandler.ReadParameterUInt16((int)ReadParams.LogTimEelongation);
+                        ushort timebase = devComHandler.ReadParameterUInt16((int)ReadParams.LogTimeElongation);
 
 
                         // Runtime of the newest entry. Timebase 10 and Size 3 give 30, then 20 and
                         // 10 for older entries, written as 3.0, 2.0 and 1.0 after the division by
                         // 10 below.
-                        uint LogElongationTime = (uint)timebase * (uint)logHeaderElonnc.Size;
+                        uint LogElongationTime = (uint)timebase * (uint)logHeaderElongation.Size;
 
                         ObservableCollection<ElongationListItem> ElongationList = new ObservableCollection<ElongationListItem>();
 
-                        for (int i = 0; i < logHeaderElonnc.Size; i++)
+                        for (int i = 0; i < logHeaderElongation.Size; i++)
                         {
                             short LogElongation = devComHandler.ReadParameterInt16((int)logIndex + index);
 
@@ -1538,7 +1538,7 @@ namespace Device
                             // other slot.
                             if (index <= 0)
                             {
-                                index = logHeaderElonnc.MaxSize;
+                                index = logHeaderElongation.MaxSize;
                             }
                             else
                             {
@@ -1572,7 +1572,7 @@ namespace Device
                                 // formats with the current culture.
                                 outputFile.WriteLine("Runtime[hrs];Elongation[%]");
 
-                                for (int i = 0; i < logHeaderElonnc.Size; i++)
+                                for (int i = 0; i < logHeaderElongation.Size; i++)
                                 {
                                     outputFile.WriteLine(string.Format("{0:0.0};{1:0.000}", ElongationList[i].Time, ElongationList[i].Elongation));
                                 }
@@ -1836,7 +1836,7 @@ namespace Device
 
                         if (ProtocolVersion > 2)
                         {
-                            devComHandler.WriteParameterUInt16((int)WriteParams.LogTimEelongation, (ushort)LogTimeElongation);
+                            devComHandler.WriteParameterUInt16((int)WriteParams.LogTimeElongation, (ushort)LogTimeElongation);
                         }
 
                         // The action is sent last, after all settings above are written. If any

@@ -84,12 +84,12 @@ namespace Device
 
         private readonly List<CCMSampleDataItem> _sampleData = new List<CCMSampleDataItem>();
 
-        public IList<CCMSampleDataItem> SampleDate { get { return _sampleData; } }
+        public IList<CCMSampleDataItem> SampleData { get { return _sampleData; } }
 
         public override int ArraySize()
         {
             // For example, 3 items give 2 + 3 × 16 = 50 bytes.
-            return HeaderSize + SampleDate.Count * DataItemSize;
+            return HeaderSize + SampleData.Count * DataItemSize;
         }
 
         public override bool ConvertFromByteArray(byte[] data)

@@ -269,7 +269,7 @@ namespace QuanoNix
             _comDeviceDriver = new DRALEVOComDeviceDriver(_dataStore.DeviceIdentifier);
             _deviceComHandler = new DeviceCommunicationHandler(_dataStore, _comDeviceDriver);
 
-            _deviceComHandler.ConnectionStateChanged += HandleConnectionStateChangedFromDataStore;
+            _deviceComHandler.ConnectionStateChanged += HandleConnectionStateChangedFromComHandler;
             _deviceComHandler.MaxTransferProgressValueChanged += HandleMaxTransferProgressValueChanged;
             _deviceComHandler.CurrentTransferProgressValueChanged += HandleCurrentTransferProgressValueChanged;
             _deviceComHandler.WriteToFlashFinished += HandleWriteToFlashFinished;
@@ -377,7 +377,7 @@ namespace QuanoNix
         public void Dispose()
         {
             MessageLogger.NewMessageReceived -= HandleNewMessageReceived;
-            _deviceComHandler.ConnectionStateChanged -= HandleConnectionStateChangedFromDataStore;
+            _deviceComHandler.ConnectionStateChanged -= HandleConnectionStateChangedFromComHandler;
             _deviceComHandler.MaxTransferProgressValueChanged -= HandleMaxTransferProgressValueChanged;
             _deviceComHandler.CurrentTransferProgressValueChanged -= HandleCurrentTransferProgressValueChanged;
             _deviceComHandler.WriteToFlashFinished -= HandleWriteToFlashFinished;
@@ -388,7 +388,7 @@ namespace QuanoNix
         /// _disconnectFlag beforehand and is shown as NotConnected. The flag is cleared after each
         /// disconnect, so it covers exactly one close.
         /// </summary>
-        private void HandleConnectionStateChangedFromDataStore(object sender, bool newState)
+        private void HandleConnectionStateChangedFromComHandler(object sender, bool newState)
         {
             IsConnected = newState;
 
@@ -1271,7 +1271,7 @@ namespace QuanoNix
 
         private void HandleProgramLinearTable(object parameter)
         {
-            if (_data.HandleProgramLinearTable(_deviceComHandler))
+            if (_data.ProgramLinearTable(_deviceComHandler))
             {
                 MessageDialog msgDlg = new MessageDialog(_mainWindow, _locText["Hint"], _locText["LinearizationSuccess"], MessageButtons.Ok, _locText);
                 msgDlg.ShowDialog();

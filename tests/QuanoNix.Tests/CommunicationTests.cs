@@ -75,8 +75,8 @@ public class CommunicationTests
     public void ReadSampleData_ReturnsTheItemsTheUnitAnswers()
     {
         var answer = new CCMReadSampleDataRequest();
-        answer.SampleDate.Add(new CCMSampleDataItem() { Count = 1, ValueTp = 10, ValueTb = 20, ValueTc = 30 });
-        answer.SampleDate.Add(new CCMSampleDataItem() { Count = 2, ValueTp = 11, ValueTb = 21, ValueTc = 31 });
+        answer.SampleData.Add(new CCMSampleDataItem() { Count = 1, ValueTp = 10, ValueTb = 20, ValueTc = 30 });
+        answer.SampleData.Add(new CCMSampleDataItem() { Count = 2, ValueTp = 11, ValueTb = 21, ValueTc = 31 });
         byte[] bytes;
         answer.ConvertToByteArray(out bytes);
         var unit = new FakeUnit() { RawAnswer = bytes };

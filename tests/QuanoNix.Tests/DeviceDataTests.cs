@@ -218,7 +218,7 @@ public class DeviceDataTests
         Assert.True(data.CreateLinearTable(handler));
         Assert.Equal(10, unit.Int(WriteParams.SetAction));
         Assert.Equal(3, unit.Int(WriteParams.LinTableIndex));
-        Assert.True(data.HandleProgramLinearTable(handler));
+        Assert.True(data.ProgramLinearTable(handler));
         Assert.Equal(11, unit.Int(WriteParams.SetAction));
         Assert.True(data.UsbCommand(handler, 7, "Line 1"));
         Assert.Equal(7, unit.Int(WriteParams.SetAction));
@@ -247,7 +247,7 @@ public class DeviceDataTests
         Assert.Equal(name, unit.Written.Contains((int)WriteParams.Name));
         Assert.Equal(name, unit.Written.Contains((int)WriteParams.HystereseHAL));
         Assert.Equal(hallCount, unit.Written.Contains((int)WriteParams.HallMinMaxCount));
-        Assert.Equal(logTime, unit.Written.Contains((int)WriteParams.LogTimEelongation));
+        Assert.Equal(logTime, unit.Written.Contains((int)WriteParams.LogTimeElongation));
         Assert.Equal(3.5f, BitConverter.ToSingle(unit.Params[(int)WriteParams.ScaleLimit], 0));
         Assert.Equal((int)WriteParams.SetAction, unit.Written.Last());
         Assert.Equal(2, unit.Int(WriteParams.SetAction));
@@ -266,7 +266,7 @@ public class DeviceDataTests
         Assert.False(data.WriteTypeLabelData(handler));
         Assert.False(data.Calibrate(handler));
         Assert.False(data.CreateLinearTable(handler));
-        Assert.False(data.HandleProgramLinearTable(handler));
+        Assert.False(data.ProgramLinearTable(handler));
         Assert.False(data.UsbCommand(handler, 2, ""));
         Assert.False(data.ResetError(handler));
         Assert.False(data.StartNewChain(handler, 1, 1, 1, 1, "", 1, 1));

@@ -10,20 +10,20 @@ public class LayoutTests
     public static IEnumerable<object[]> Structures()
     {
         var sample = new CCMReadSampleDataRequest();
-        sample.SampleDate.Add(new CCMSampleDataItem() { Count = 1, ValueTp = 2, ValueTb = 3, ValueTc = 4 });
+        sample.SampleData.Add(new CCMSampleDataItem() { Count = 1, ValueTp = 2, ValueTb = 3, ValueTc = 4 });
         yield return new object[] { new CCMFirmwareVersion() { Version = "CCM010 01.05.00" } };
         yield return new object[] { new CCMName() { Name = "Line 1" } };
         yield return new object[] { new CCMChainType() { ChainType = "XYZ 100" } };
         yield return new object[] { new CCMTypeLabel() { Model = "M", CPN = "C", PN = "P", SN = "S", PD = "D", TRIC = "T" } };
         yield return new object[] { new CCMTypeLabel2() { Model = "M", CPN = "C", PN = "P", SN = "S", PD = "D", VER = "V", TRIC = "T" } };
         yield return new object[] { new CCMLogHeader() { StartHeader = 0xA5A5A5A5, Size = 2, Next = 3, NextID = 4 } };
-        yield return new object[] { new CCMLogHeaderElonc() { StartHeader = 1, Size = 2, Next = 3, NextID = 4, MaxSize = 100 } };
+        yield return new object[] { new CCMLogHeaderElongation() { StartHeader = 1, Size = 2, Next = 3, NextID = 4, MaxSize = 100 } };
         yield return new object[] { new CCMLogItem() { ID = 1, OperatingHours = 2, OperatingHoursChain = 3, ModulID = 4, ModulError = 5 } };
         yield return new object[] { new CCMSingleLinkHeader() { StartHeader = 1, SizeChains = 2, SizeBytes = 3, BlockSize = 256 } };
         yield return new object[] { new CCMSampleDataItem() { Count = 1, ValueTp = 2, ValueTb = 3, ValueTc = 4 } };
         yield return new object[] { sample };
         var full = new CCMReadSampleDataRequest();
-        for (int i = 0; i < 16; i++) full.SampleDate.Add(new CCMSampleDataItem() { Count = (uint)i });
+        for (int i = 0; i < 16; i++) full.SampleData.Add(new CCMSampleDataItem() { Count = (uint)i });
         yield return new object[] { full };
     }
 
@@ -44,7 +44,7 @@ public class LayoutTests
     [Fact]
     public void Headers_LeaveASharedReaderAtTheStructureAfterThem()
     {
-        foreach (var header in new CommonDataStructure[] { new CCMSingleLinkHeader(), new CCMLogHeader(), new CCMLogHeaderElonc() })
+        foreach (var header in new CommonDataStructure[] { new CCMSingleLinkHeader(), new CCMLogHeader(), new CCMLogHeaderElongation() })
         {
             byte[] bytes;
             header.ConvertToByteArray(out bytes);

@@ -46,7 +46,7 @@ namespace QuanoNix.Dialogs
         private const int CcmNameMaxLen = 16;
 
         public NewChainInputDialog(Window owner, uint targetRuntime,  double serviceRuntimeWear, double scaleLimit, ushort logTimeElongation,
-                                   CommonWPF.Localization.LocText locText, InputMode mode, string ccmName, ushort sleHystereseThershold, ushort sleHystereseMaxCount)
+                                   CommonWPF.Localization.LocText locText, InputMode mode, string ccmName, ushort sleHystereseThreshold, ushort sleHystereseMaxCount)
         {
             InitializeComponent();
             Owner = owner;
@@ -60,7 +60,7 @@ namespace QuanoNix.Dialogs
             _LogTimeElongation = logTimeElongation;
             CcmName = ccmName;
             _mode = mode;
-            _SLEHystereseThreshold = sleHystereseThershold;
+            _SLEHystereseThreshold = sleHystereseThreshold;
             _SLEHystereseMaxCount = sleHystereseMaxCount;
 
             if (_mode == InputMode.ScaleLimit)

@@ -6,7 +6,7 @@ namespace Device
     /// Variant of the log header that adds a 16-bit MaxSize: 12 data bytes plus 8 reserve bytes
     /// make 20.
     /// </summary>
-    public class CCMLogHeaderElonc : CommonDataStructure
+    public class CCMLogHeaderElongation : CommonDataStructure
     {
         private const int UsedArraySize = 20;
 
