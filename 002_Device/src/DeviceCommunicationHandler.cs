@@ -1205,7 +1205,7 @@ namespace Device
                 requestData.ConvertToByteArray(out buffer);
                 int frameCount = 0;
                 int dataSize = requestData.ArraySize();
-                ReadWriteRawData(51511300u, ref frameCount, ref buffer, ref dataSize);
+                ReadWriteRawData(CCMReadSampleDataRequest.ProtocolId, ref frameCount, ref buffer, ref dataSize);
 
                 requestData.ConvertFromByteArray(buffer);
                 result = requestData.SampleData;

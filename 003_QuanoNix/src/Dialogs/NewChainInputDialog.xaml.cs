@@ -151,7 +151,7 @@ namespace QuanoNix.Dialogs
                 if (double.TryParse(tb_ScaleLimit.Text,out d))
                 {
                     // The accepted range is 0.5 to 5.0 inclusive.
-                    if(d < 0.5 || d > 5.0)
+                    if(d < Device.DeviceData.ScaleLimitMin || d > Device.DeviceData.ScaleLimitMax)
                     {
                         ok = false;
                         this.tb_ScaleLimit.Background = new SolidColorBrush(Colors.Red);
