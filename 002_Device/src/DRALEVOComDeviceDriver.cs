@@ -152,9 +152,7 @@ namespace Device
         /// </summary>
         public uint RebootDevice()
         {
-            uint result;
-
-            result = uint.MaxValue;
+            var result = uint.MaxValue;
 
             if (CheckConnectionState())
             {

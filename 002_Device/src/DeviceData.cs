@@ -1468,15 +1468,12 @@ namespace Device
 
         public float RoundFloat(float value)//Hier ist die rundung der Werte aus der CCM zusammengefasst
         {
-            float roundValue;
             // Adds half of the last kept digit away from zero, then truncates to four decimals:
             // 2.71828 becomes 2.71833, then 27183, then 2.7183; -2.71828 becomes -2.7183.
             value = value + (value < 0 ? -0.00005f : 0.00005f);
             int intValue = (int)(value * 10000.0f);
 
-            roundValue = ((float)intValue / 10000.0f);
-
-            return roundValue;
+            return intValue / 10000.0f;
         }
 
         /// <summary>
@@ -1497,7 +1494,7 @@ namespace Device
                         int logIndex = 1001;
 
                         CCMLogHeaderElongation logHeaderElongation = new CCMLogHeaderElongation();
-                        logHeaderElongation.ConvertFromByteArray(devComHandler.ReadParameterArray((int)headerIndex, logHeaderElongation.ArraySize()));
+                        logHeaderElongation.ConvertFromByteArray(devComHandler.ReadParameterArray(headerIndex, logHeaderElongation.ArraySize()));
 
                         int index;
 
@@ -1522,16 +1519,16 @@ namespace Device
                         // Runtime of the newest entry. Timebase 10 and Size 3 give 30, then 20 and
                         // 10 for older entries, written as 3.0, 2.0 and 1.0 after the division by
                         // 10 below.
-                        uint LogElongationTime = (uint)timebase * (uint)logHeaderElongation.Size;
+                        uint logElongationTime = (uint)timebase * logHeaderElongation.Size;
 
-                        ObservableCollection<ElongationListItem> ElongationList = new ObservableCollection<ElongationListItem>();
+                        ObservableCollection<ElongationListItem> elongationList = new ObservableCollection<ElongationListItem>();
 
                         for (int i = 0; i < logHeaderElongation.Size; i++)
                         {
-                            short LogElongation = devComHandler.ReadParameterInt16((int)logIndex + index);
+                            short rawElongation = devComHandler.ReadParameterInt16(logIndex + index);
 
                             // Raw value in thousandths: 1234 becomes 1.234.
-                            float logElongation = (float)(LogElongation / 1000.0f);
+                            float logElongation = rawElongation / 1000.0f;
 
                             // The slot is read before this wrap, so indices run from the start
                             // down to 0 and then continue at MaxSize. Index 0 is read like any
@@ -1545,14 +1542,14 @@ namespace Device
                                 index--;
                             }
 
-                            float Time = (float)LogElongationTime / 10.0f;
+                            float time = logElongationTime / 10.0f;
 
-                            ElongationList.Add(new ElongationListItem(Time, logElongation));
+                            elongationList.Add(new ElongationListItem(time, logElongation));
 
 
                             // After Size steps the counter reaches exactly 0, so the unsigned
                             // subtraction never goes below zero.
-                            LogElongationTime -= timebase;
+                            logElongationTime -= timebase;
                         }
 
                         // The dialog opens while _lockObj is held, so every other locked call,
@@ -1574,7 +1571,7 @@ namespace Device
 
                                 for (int i = 0; i < logHeaderElongation.Size; i++)
                                 {
-                                    outputFile.WriteLine(string.Format("{0:0.0};{1:0.000}", ElongationList[i].Time, ElongationList[i].Elongation));
+                                    outputFile.WriteLine(string.Format("{0:0.0};{1:0.000}", elongationList[i].Time, elongationList[i].Elongation));
                                 }
                             }
                         }
@@ -1611,7 +1608,7 @@ namespace Device
             }
 
             CCMLogHeader logHeader = new CCMLogHeader();
-            logHeader.ConvertFromByteArray(devComHandler.ReadParameterArray((int)headerIndex, logHeader.ArraySize()));
+            logHeader.ConvertFromByteArray(devComHandler.ReadParameterArray(headerIndex, logHeader.ArraySize()));
 
             ObservableCollection<ErrorMessageItem> messageItemList = new ObservableCollection<ErrorMessageItem>();
 
@@ -1619,7 +1616,7 @@ namespace Device
             {
 
                 CCMLogItem logItem = new CCMLogItem();
-                logItem.ConvertFromByteArray(devComHandler.ReadParameterArray((int)logIndex + i, logItem.ArraySize()));
+                logItem.ConvertFromByteArray(devComHandler.ReadParameterArray(logIndex + i, logItem.ArraySize()));
 
                 uint hours;
                 if (logId == 0)
@@ -1916,7 +1913,7 @@ namespace Device
                         int dataBlockIndexStart = 2001;
 
                         CCMSingleLinkHeader logHeader = new CCMSingleLinkHeader();
-                        logHeader.ConvertFromByteArray(devComHandler.ReadParameterArray((int)headerIndex, logHeader.ArraySize()));
+                        logHeader.ConvertFromByteArray(devComHandler.ReadParameterArray(headerIndex, logHeader.ArraySize()));
 
                         int sizeBytes = logHeader.SizeBytes * 2;
                         int blockCount = sizeBytes / logHeader.BlockSize;

@@ -33,27 +33,27 @@ namespace QuanoNix
 
         private void SaveTest()
         {
-            FirmwareUpdateInfo un = new FirmwareUpdateInfo();
-            un.ProductNoList = new List<string>();
-            un.ProductNoList.Add("12345657");
-            un.ProductNoList.Add("2222222");
-            un.RestoreParams = new List<RestoreParam>();
-            un.RestoreParams.Add(new RestoreParam() {Id = 1, DataType = "Int32"});
-            un.RestoreParams.Add(new RestoreParam() {Id = 5, DataType = "String"});
-            un.RestoreParams.Add(new RestoreParam() { Id = 6, DataType = "Array", Size = 32 });
-            un.RestoreParams.Add(new RestoreParam() { Id = 7, DataType = "Uint16" });
-            un.UpdatableVersions = new List<string>();
-            un.UpdatableVersions.Add("V00000100");
-            un.UpdatableVersions.Add("V00000101");
-            un.UpdatableVersions.Add("V000002xx");
+            FirmwareUpdateInfo updateInfo = new FirmwareUpdateInfo();
+            updateInfo.ProductNoList = new List<string>();
+            updateInfo.ProductNoList.Add("12345657");
+            updateInfo.ProductNoList.Add("2222222");
+            updateInfo.RestoreParams = new List<RestoreParam>();
+            updateInfo.RestoreParams.Add(new RestoreParam() {Id = 1, DataType = "Int32"});
+            updateInfo.RestoreParams.Add(new RestoreParam() {Id = 5, DataType = "String"});
+            updateInfo.RestoreParams.Add(new RestoreParam() { Id = 6, DataType = "Array", Size = 32 });
+            updateInfo.RestoreParams.Add(new RestoreParam() { Id = 7, DataType = "Uint16" });
+            updateInfo.UpdatableVersions = new List<string>();
+            updateInfo.UpdatableVersions.Add("V00000100");
+            updateInfo.UpdatableVersions.Add("V00000101");
+            updateInfo.UpdatableVersions.Add("V000002xx");
 
-            un.Save("d:\\Data\\SelratroFirmwareUpdateInfo.xml");
-            _updateInfo = un;
+            updateInfo.Save("d:\\Data\\SelratroFirmwareUpdateInfo.xml");
+            _updateInfo = updateInfo;
         }
 
         private void LoadTest()
         {
-            FirmwareUpdateInfo unu = FirmwareUpdateInfo.Load("d:\\Data\\SelratroFirmwareUpdateInfo.xml");
+            FirmwareUpdateInfo.Load("d:\\Data\\SelratroFirmwareUpdateInfo.xml");
         }
 
 
@@ -126,13 +126,13 @@ namespace QuanoNix
         {
             byte[] buffer;
             ZipInputStream zipIn = new ZipInputStream(ms);
-            ZipEntry entry1 = zipIn.GetNextEntry();
-            while (entry1 != null)
+            ZipEntry entry = zipIn.GetNextEntry();
+            while (entry != null)
             {
-                if (entry1.IsFile)
+                if (entry.IsFile)
                 {
                     // Ccmpf.bin
-                    if (entry1.Name.ToLower().StartsWith("updatefiles/ccmpf"))
+                    if (entry.Name.ToLower().StartsWith("updatefiles/ccmpf"))
                     {
                         buffer = new byte[4096];
                         using (MemoryStream ms2 = new MemoryStream())
@@ -142,7 +142,7 @@ namespace QuanoNix
                         }
                     }
                     // Ccm.bin
-                    else if (entry1.Name.ToLower().StartsWith("updatefiles/ccm"))
+                    else if (entry.Name.ToLower().StartsWith("updatefiles/ccm"))
                     {
                         buffer = new byte[4096];
                         using (MemoryStream ms2 = new MemoryStream())
@@ -152,7 +152,7 @@ namespace QuanoNix
                         }
                     }
                     // SelratroFirmwareUpdateInfo.xml
-                    else if (entry1.Name.ToLower().StartsWith("updatefiles/iwisfirmwareupdateinfo"))
+                    else if (entry.Name.ToLower().StartsWith("updatefiles/iwisfirmwareupdateinfo"))
                     {
                         buffer = new byte[4096];
                         using (MemoryStream ms2 = new MemoryStream())
@@ -163,7 +163,7 @@ namespace QuanoNix
                         }
                     }
                 }
-                entry1 = zipIn.GetNextEntry();
+                entry = zipIn.GetNextEntry();
             }
         }
 
@@ -173,9 +173,9 @@ namespace QuanoNix
                 return false;
 
             MD5 crypt = MD5.Create();
-            byte[] data2 = crypt.ComputeHash(data);
+            byte[] hash = crypt.ComputeHash(data);
 
-            return ByteArrayCompare(md5Bytes, data2);
+            return ByteArrayCompare(md5Bytes, hash);
         }
 
         private byte[] HexStringToByteArray(string hex)

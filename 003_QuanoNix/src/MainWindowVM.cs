@@ -942,7 +942,7 @@ namespace QuanoNix
                 HandleExecuteOpenConnection(null);
             }
 
-            bool result = _data.ReadFirmwareDeviceInfo(_deviceComHandler);
+            _data.ReadFirmwareDeviceInfo(_deviceComHandler);
 
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Filter = _locText["FirmwareFileFilter"];
@@ -1209,8 +1209,7 @@ namespace QuanoNix
             {
                 value = value / (10 * factor);
             }
-            string ret = value.ToString("F" + decPlaces.ToString(), CultureInfo.InvariantCulture);
-            return ret;
+            return value.ToString("F" + decPlaces.ToString(), CultureInfo.InvariantCulture);
         }
 
         private void HandleWriteParameter(object parameter)
@@ -1343,7 +1342,7 @@ namespace QuanoNix
                 HandleExecuteOpenConnection(null);
             }
 
-            bool result = _data.ReadFirmwareDeviceInfo(_deviceComHandler);
+            _data.ReadFirmwareDeviceInfo(_deviceComHandler);
 
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Filter = _locText["ImageFileFilter"];
@@ -2302,14 +2301,12 @@ namespace QuanoNix
         /// </summary>
         private string AxisPercentFormatter(double x)
         {
-            string retValue = string.Format("{0:N1}%", x);
-            return retValue;
+            return string.Format("{0:N1}%", x);
         }
 
         private string AxisHourFormatter(double x)
         {
-            string retValue = string.Format(_locText["AxisHoursFormat"], x);
-            return retValue;
+            return string.Format(_locText["AxisHoursFormat"], x);
         }
 
         private string AxisInvisibleFormatter(double x)
@@ -2780,7 +2777,7 @@ namespace QuanoNix
             // example 0.1249 becomes 0.12.
             minVal = Math.Round(minVal, 2, MidpointRounding.AwayFromZero);
 
-            var plotModel1 = new PlotModel { Title = _locText.Localizer.GetText("SingleLinkChart")};
+            var plotModel = new PlotModel { Title = _locText.Localizer.GetText("SingleLinkChart")};
 
             int singleLinkCount;
             if (_data.SingleLinkData.Count > MaxNoOfSingleLinksDisplay)
@@ -2813,21 +2810,21 @@ namespace QuanoNix
                 categoryAxis.ActualLabels.Add(string.Format("{0}",(i+1)));
             }
 
-            var valueAxis1 = new LinearAxis { Minimum = minVal, Unit = "%", Title = _locText.Localizer.GetText("MeasuredLengthChange") };
+            var valueAxis = new LinearAxis { Minimum = minVal, Unit = "%", Title = _locText.Localizer.GetText("MeasuredLengthChange") };
 
             categoryAxis.IsZoomEnabled = false;
             categoryAxis.IsPanEnabled = false;
-            valueAxis1.IsZoomEnabled = false;
-            valueAxis1.IsPanEnabled = false;
+            valueAxis.IsZoomEnabled = false;
+            valueAxis.IsPanEnabled = false;
 
-            plotModel1.Axes.Add(categoryAxis);
-            plotModel1.Axes.Add(valueAxis1);
+            plotModel.Axes.Add(categoryAxis);
+            plotModel.Axes.Add(valueAxis);
             var series = new ColumnSeries();
             series.TrackerFormatString = _locText.Localizer.GetText("SingleLinkChartLabel");
-            plotModel1.Series.Add(series);
+            plotModel.Series.Add(series);
 
-            plotModel1.InvalidatePlot(true);
-            SingleLinkPlotModel = plotModel1;
+            plotModel.InvalidatePlot(true);
+            SingleLinkPlotModel = plotModel;
 
             UpdateSingleLinkData();
             UpdateColumnColors(true);
@@ -2890,18 +2887,16 @@ namespace QuanoNix
 
             // One step moves by a whole page, so Forward and Back never show the same link twice
             // except on the clamped last page.
-            int displayTimeBase = displayLineMax;
-
             switch (mode)
             {
                 case SingleLinkMoveMode.Start:
                     _singleLinkDisplayStartIndex = 0;
                     break;
                 case SingleLinkMoveMode.Forward:
-                    _singleLinkDisplayStartIndex = _singleLinkDisplayStartIndex + displayTimeBase;
+                    _singleLinkDisplayStartIndex = _singleLinkDisplayStartIndex + displayLineMax;
                     break;
                 case SingleLinkMoveMode.Back:
-                    _singleLinkDisplayStartIndex = _singleLinkDisplayStartIndex - displayTimeBase;
+                    _singleLinkDisplayStartIndex = _singleLinkDisplayStartIndex - displayLineMax;
                     break;
                 default:
                     break;

@@ -73,8 +73,7 @@ namespace CommonWPF.Localization
 
         public bool UpdateLanguageConfig(string assemblyName, string key, IList<Tuple<string, string>> data)
         {
-            var result = false;
-            return result;
+            return false;
         }
 
         public string this[string key]

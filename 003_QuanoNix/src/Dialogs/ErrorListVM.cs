@@ -47,16 +47,16 @@ namespace QuanoNix.Dialogs
         //-----------------------------------------------------------
         private void HandleSaveErrorProtocol(object parameter)
         {
-            SaveFileDialog sc = new SaveFileDialog();
-            sc.Filter = "CSV (*.csv)|*.csv";
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.Filter = "CSV (*.csv)|*.csv";
 
             // ShowDialog returns a nullable bool, so a cancelled or closed dialog (false or null)
             // writes nothing.
-            if (sc.ShowDialog() == true)
+            if (saveFileDialog.ShowDialog() == true)
             {
                 // This StreamWriter constructor overwrites an existing file; the using block
                 // closes it even if a write throws.
-                using (StreamWriter stream = new StreamWriter(sc.FileName))
+                using (StreamWriter stream = new StreamWriter(saveFileDialog.FileName))
                 {
                     // Walks from the last index down so the file starts with the last item in the
                     // list; an empty list gives an empty file.
