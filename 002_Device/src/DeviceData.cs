@@ -1833,7 +1833,7 @@ namespace Device
 
                         if (ProtocolVersion > 2)
                         {
-                            devComHandler.WriteParameterUInt16((int)WriteParams.LogTimeElongation, (ushort)LogTimeElongation);
+                            devComHandler.WriteParameterUInt16((int)WriteParams.LogTimeElongation, LogTimeElongation);
                         }
 
                         // The action is sent last, after all settings above are written. If any
